@@ -62,6 +62,7 @@ namespace Example
         }
 
         private static int _chatSeen, _tipsSeen, _heardSeen;
+        private static bool _leaving;
 
         private static void Show(World world, List<LethalBotAI> bots)
         {
@@ -70,7 +71,8 @@ namespace Example
             for (; _tipsSeen < hud.Tips.Count; _tipsSeen++) { Console.WriteLine("  tip: " + hud.Tips[_tipsSeen]); }
             List<AudioClip> heard = world.YourWalkie.thisAudio.played;
             for (; _heardSeen < heard.Count; _heardSeen++) { Console.WriteLine("  your walkie played: " + heard[_heardSeen].name); }
-            if (StartOfRound.Instance.shipIsLeaving) { Console.WriteLine("  ship: taking off"); }
+            if (StartOfRound.Instance.shipIsLeaving && !_leaving) { Console.WriteLine("  ship: taking off"); }
+            _leaving = StartOfRound.Instance.shipIsLeaving;
             LethalBotManager mgr = world.Manager;
             foreach (LethalBotAI b in bots)
             {

@@ -1194,6 +1194,7 @@ namespace LethalBotsCommands
                 // Wide window: the bot's voice line can arrive well after the command.
                 _radioUntil = Time.time + 8f;
                 _radioDidTransmit = false;
+                Plugin.Instance.StartCoroutine(RadioBarkFallback(bot, _radioUntil));
             }
             catch
             {
