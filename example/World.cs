@@ -106,7 +106,7 @@ namespace Example
             return p;
         }
 
-        private static GameObject[] Nodes(params Vector3[] places)
+        public static GameObject[] Nodes(params Vector3[] places)
         {
             GameObject[] nodes = new GameObject[places.Length];
             for (int i = 0; i < places.Length; i++)

@@ -239,6 +239,8 @@ namespace LethalBotsCommands.Tests
         public void Notices_NoBots_NamedBotTooFarOrManning_NobodyCloseEnough()
         {
             _w.Chat("report");
+            FrameLoop.Run(0.5f);
+            _w.Say("report");
             LethalBotAI zed = _w.AddBot("Zed", new Vector3(0f, 0f, 60f), false);
             _w.Chat("zed report");
             _w.Chat("report");
