@@ -243,19 +243,19 @@ namespace LethalBots.Managers
     public class GroupManager : MonoBehaviour
     {
         public static GroupManager Instance;
-        public readonly List<List<PlayerControllerB>> Groups = new List<List<PlayerControllerB>>();
+        private readonly List<List<PlayerControllerB>> _groups = new List<List<PlayerControllerB>>();
 
         private void Awake() { Instance = this; }
 
         private List<PlayerControllerB> GroupOf(PlayerControllerB p)
         {
-            return Groups.Find(g => g.Contains(p));
+            return _groups.Find(g => g.Contains(p));
         }
 
         public void CreateOrJoinGroupWithMembersAndSync(PlayerControllerB leader, PlayerControllerB[] members)
         {
             List<PlayerControllerB> group = GroupOf(leader);
-            if (group == null) { group = new List<PlayerControllerB> { leader }; Groups.Add(group); }
+            if (group == null) { group = new List<PlayerControllerB> { leader }; _groups.Add(group); }
             foreach (PlayerControllerB m in members)
             {
                 if (group.Contains(m)) { continue; }
@@ -276,7 +276,7 @@ namespace LethalBots.Managers
             List<PlayerControllerB> group = GroupOf(p);
             if (group == null) { return; }
             group.Remove(p);
-            if (group.Count < 2) { Groups.Remove(group); }
+            if (group.Count < 2) { _groups.Remove(group); }
         }
     }
 
