@@ -16,8 +16,8 @@ namespace LethalBotsCommands
     internal static class Collect
     {
         /// <summary>
-        /// Only one collect routine runs at a time; a new order stops the previous one before it
-        /// starts again.
+        /// Only one collect routine runs at a time; a new order stops the previous one and puts
+        /// its bots back before it starts again.
         /// </summary>
         private static Coroutine _co;
         private static FieldInfo _latchField;
@@ -41,7 +41,7 @@ namespace LethalBotsCommands
             // All owned bots are used, not just the targets passed in. With no bots or no plugin
             // instance to host the coroutine, nothing starts.
             if (all == null || all.Count == 0 || Plugin.Instance == null) { return; }
-            if (_co != null) { Plugin.Instance.StopCoroutine(_co); }
+            if (_co != null) { Plugin.Instance.StopCoroutine(_co); Restore(); }
             _co = Plugin.Instance.StartCoroutine(Routine(all));
         }
 

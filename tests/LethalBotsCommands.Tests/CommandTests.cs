@@ -110,7 +110,7 @@ namespace LethalBotsCommands.Tests
         }
 
         [Fact]
-        public void Collect_WaitsForTheLanding_AndGivesTheManningBotItsRoleBack()
+        public void Collect_WaitsForTheLanding_AndGivesTheManningBotItsRoleBack_AfterASecondOrderToo()
         {
             LethalBotAI bob = _w.AddBot("Bob", new Vector3(0f, 0f, 18f), false);
             bob.State = new MissionControlState(bob.State);
@@ -126,6 +126,9 @@ namespace LethalBotsCommands.Tests
             FrameLoop.Run(1f);
             Assert.IsType<CollectPurchasedItemsState>(bob.State);
             Assert.Null(_w.Manager.MissionControlPlayer);
+            _w.Chat("collect");
+            FrameLoop.Run(1f);
+            Assert.Same(manning, bob.State.previousState);
 
             _w.Dropship.shipLanded = false;
             FrameLoop.Run(3f);
