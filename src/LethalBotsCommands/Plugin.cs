@@ -171,8 +171,8 @@ namespace LethalBotsCommands
 
     // Decides whether the game's teleport catch-up for a following bot runs. With the no-teleport
     // setting off it runs exactly like vanilla. With it on, a bot across an entrance from its target
-    // is routed through the entrance (immersive follow), a bot on the same side keeps path-following,
-    // and without immersive follow the bot only teleports once it is past the pathfind distance cap.
+    // is routed through the entrance (immersive follow), and a bot on the same side keeps
+    // path-following and only teleports once it is past the pathfind distance cap.
     [HarmonyPatch(typeof(LethalBotAI), "CheckAndBringCloserTeleportLethalBot")]
     static class NoFollowTeleportPatch
     {
@@ -202,10 +202,6 @@ namespace LethalBotsCommands
                     Commands.BeginImmersiveRoute(__instance, target);
                     return false;
                 }
-                // Returning false here skips the original method, so with immersive follow on a
-                // same-side bot never teleports from this hook, whatever the distance cap says.
-                if (immersive) return false; // same side: normal path-follow, never teleport back
-
                 // Classic catch-up: pathfind while within reach, teleport once further than the cap.
                 float dist = (e.transform.position - target.transform.position).magnitude;
                 float maxDist = Plugin.Instance.cFollowPathfindMaxDist.Value;

@@ -45,7 +45,7 @@ namespace LethalBotsCommands.Tests
         }
 
         [Fact]
-        public void CatchUp_SettingOff_WalkWithinTheCap_TeleportPastIt_ImmersiveSameSideNever()
+        public void CatchUp_SettingOff_SameSideWalksWithinTheCap_TeleportsPastIt()
         {
             Plugin p = Plugin.Instance;
             LethalBotAI near = Follower("Near", new Vector3(0f, 0f, 43f), false);
@@ -54,10 +54,6 @@ namespace LethalBotsCommands.Tests
             p.cFollowPathfindMaxDist.Value = 60f;
             try
             {
-                far.CheckAndBringCloserTeleportLethalBot();
-                Assert.Equal(new Vector3(0f, 0f, 78f), far.transform.position);
-
-                p.cImmersiveFollow.Value = false;
                 near.CheckAndBringCloserTeleportLethalBot();
                 far.CheckAndBringCloserTeleportLethalBot();
                 Assert.Equal(new Vector3(0f, 0f, 43f), near.transform.position);
@@ -69,7 +65,6 @@ namespace LethalBotsCommands.Tests
             }
             finally
             {
-                p.cImmersiveFollow.Value = true;
                 p.cNoFollowTeleport.Value = true;
                 p.cFollowPathfindMaxDist.Value = cap;
             }
