@@ -212,10 +212,10 @@ namespace LethalBotsCommands
         private static System.Collections.IEnumerator LeadDiagRoutine(LethalBotAI bot, string name)
         {
             Vector3 start = Vector3.zero;
-            PlayerControllerB np0 = GetNpc(bot);
-            if (np0 != null)
+            PlayerControllerB npc = GetNpc(bot);
+            if (npc != null)
             {
-                start = np0.transform.position;
+                start = npc.transform.position;
             }
 
             // The loop takes six samples, one per second, and measures movement from the position
@@ -362,8 +362,8 @@ namespace LethalBotsCommands
                     yield break;
                 }
 
-                PlayerControllerB np2 = GetNpc(bot);
-                if (np2 == null || player == null)
+                PlayerControllerB currentNpc = GetNpc(bot);
+                if (currentNpc == null || player == null)
                 {
                     _routing.Remove(botId);
                     yield break;
@@ -371,7 +371,7 @@ namespace LethalBotsCommands
 
                 // Crossing is detected when the bot and the player are on the same side, whichever
                 // direction that took.
-                if (np2.isInsideFactory == player.isInsideFactory)
+                if (currentNpc.isInsideFactory == player.isInsideFactory)
                 {
                     crossed = true;
                     break;
@@ -532,14 +532,14 @@ namespace LethalBotsCommands
                 bool walkieActive = Plugin.Instance.cWalkieVoice.Value && Plugin.Instance.cWalkieRange.Value;
                 if (walkieActive)
                 {
-                    foreach (LethalBotAI bat in targets)
+                    foreach (LethalBotAI bot in targets)
                     {
                         // Only the first bot reached over the walkie is armed, because the radio
                         // window holds a single bot.
-                        if (WasReachedOverWalkie(bat))
+                        if (WasReachedOverWalkie(bot))
                         {
-                            RadioAnnounce(bat);
-                            Dlog(SafeName(bat) + " reached over walkie — its reply will carry over the radio.");
+                            RadioAnnounce(bot);
+                            Dlog(SafeName(bot) + " reached over walkie — its reply will carry over the radio.");
                             break;
                         }
                     }
@@ -646,15 +646,15 @@ namespace LethalBotsCommands
         }
 
         /// <summary>
-        /// AllWords must list every keyword in Defs. IsKeyword relies on it to stop a keyword from
-        /// being read as a bot-name fragment even when its command is disabled.
+        /// AllKeywords must list every keyword in Defs. IsKeyword relies on it to stop a keyword
+        /// from being read as a bot-name fragment even when its command is disabled.
         /// </summary>
-        private static readonly string[] AllWords = new string[]
+        private static readonly string[] AllKeywords = new string[]
         {
             "report", "loadout", "gear", "gearup", "transfer", "handover", "regroup", "group",
             "wait", "hold", "stay", "collect", "takeoff", "launch", "leave", "follow", "leadway", "lead"
         };
-        private static readonly string[] AllWord = new string[] { "all", "everyone", "everybody" };
+        private static readonly string[] EveryoneWords = new string[] { "all", "everyone", "everybody" };
 
         private static CmdDef MatchCommand(string message)
         {
@@ -716,7 +716,7 @@ namespace LethalBotsCommands
 
         private static bool IsAllWord(string t)
         {
-            foreach (string a in AllWord)
+            foreach (string a in EveryoneWords)
             {
                 if (a == t)
                 {
@@ -729,7 +729,7 @@ namespace LethalBotsCommands
         // True for any command keyword, whether or not its command is enabled.
         private static bool IsKeyword(string t)
         {
-            foreach (string w in AllWords)
+            foreach (string w in AllKeywords)
             {
                 if (w == t)
                 {
@@ -893,12 +893,12 @@ namespace LethalBotsCommands
                     nearest = b;
                 }
             }
-            List<LethalBotAI> res2 = new List<LethalBotAI>();
+            List<LethalBotAI> result = new List<LethalBotAI>();
             if (nearest != null)
             {
-                res2.Add(nearest);
+                result.Add(nearest);
             }
-            return res2;
+            return result;
         }
 
         // ---------------------------------------------------------
@@ -1369,10 +1369,10 @@ namespace LethalBotsCommands
             AudioClip clip = null;
             while (Time.time < deadline)
             {
-                AudioManager am2 = AudioManager.Instance;
-                if (am2 != null && am2.DictAudioClipsByPath != null)
+                AudioManager am = AudioManager.Instance;
+                if (am != null && am.DictAudioClipsByPath != null)
                 {
-                    clip = ResolveClip(am2, path);
+                    clip = ResolveClip(am, path);
                     if (clip != null)
                     {
                         break;
