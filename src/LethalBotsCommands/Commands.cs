@@ -960,9 +960,7 @@ namespace LethalBotsCommands
                         {
                             continue;
                         }
-                        // The cast reads the base-class usage fields of the walkie.
-                        GrabbableObject go = wt;
-                        if (go.isBeingUsed && go.playerHeldBy == p)
+                        if (wt.isBeingUsed && wt.playerHeldBy == p)
                         {
                             return true;
                         }
@@ -1483,22 +1481,21 @@ namespace LethalBotsCommands
                 {
                     return false;
                 }
-                GrabbableObject gro = wt;
-                bool wasBeingUsed = gro.isBeingUsed;
+                bool wasBeingUsed = wt.isBeingUsed;
                 bool wasHoldingSpeaking = wt.clientIsHoldingAndSpeakingIntoThis;
                 bool wasHoldingBtn = wt.isHoldingButton;
-                PlayerControllerB prevHolder = gro.playerHeldBy;
+                PlayerControllerB prevHolder = wt.playerHeldBy;
                 // The walkie is marked as held and in use only for the duration of the one-shot
                 // call. Every flag is put back afterwards, so the bot's real walkie state is
                 // unchanged once this returns.
-                gro.isBeingUsed = true;
+                wt.isBeingUsed = true;
                 wt.clientIsHoldingAndSpeakingIntoThis = true;
                 wt.isHoldingButton = true;
                 // A holder is lent only when none is set, and prevHolder restores it to null
                 // afterwards.
-                if (gro.playerHeldBy == null)
+                if (wt.playerHeldBy == null)
                 {
-                    gro.playerHeldBy = np;
+                    wt.playerHeldBy = np;
                 }
                 // A failing transmit is swallowed so the restore lines below always run. Without
                 // this, the walkie would stay stuck in the in-use state.
@@ -1509,10 +1506,10 @@ namespace LethalBotsCommands
                 catch
                 {
                 }
-                gro.isBeingUsed = wasBeingUsed;
+                wt.isBeingUsed = wasBeingUsed;
                 wt.clientIsHoldingAndSpeakingIntoThis = wasHoldingSpeaking;
                 wt.isHoldingButton = wasHoldingBtn;
-                gro.playerHeldBy = prevHolder;
+                wt.playerHeldBy = prevHolder;
                 // This returns true once the transmit was attempted, even if the inner call threw,
                 // so callers record it as transmitted.
                 return true;

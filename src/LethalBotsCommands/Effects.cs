@@ -31,7 +31,7 @@ namespace LethalBotsCommands
         {
             // The inside/outside flag comes from the player, so the bot lands on the same side of
             // the facility as the player it joins.
-            bot.SyncTeleportLethalBot(player.transform.position, (player.isInsideFactory == false), null, false, 0f, false, false);
+            bot.SyncTeleportLethalBot(player.transform.position, !player.isInsideFactory, null, false, 0f, false, false);
         }
 
         // Queue the bot for loot transfer, sync it, then hand off.
@@ -115,7 +115,7 @@ namespace LethalBotsCommands
             if (gm != null && npc != null)
             {
                 // The player is passed as the group anchor and the bot as the only listed member.
-                gm.CreateOrJoinGroupWithMembersAndSync(player, new PlayerControllerB[] { (PlayerControllerB)npc });
+                gm.CreateOrJoinGroupWithMembersAndSync(player, new PlayerControllerB[] { npc });
             }
             // The target is set explicitly whether or not the group join ran, so the bot moves
             // even without a GroupManager.

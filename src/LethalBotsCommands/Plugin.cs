@@ -185,8 +185,7 @@ namespace LethalBotsCommands
                 // in that case the vanilla teleport runs unchanged.
                 if (Plugin.Instance == null || Plugin.Instance.cNoFollowTeleport == null
                     || !Plugin.Instance.cNoFollowTeleport.Value) return true;
-                EnemyAI e = __instance;
-                PlayerControllerB target = e.targetPlayer;
+                PlayerControllerB target = __instance.targetPlayer;
                 PlayerControllerB npc = Commands.GetNpc(__instance);
                 // A missing target or player controller skips the vanilla catch-up entirely rather
                 // than letting it run with nulls.
@@ -203,7 +202,7 @@ namespace LethalBotsCommands
                     return false;
                 }
                 // Classic catch-up: pathfind while within reach, teleport once further than the cap.
-                float dist = (e.transform.position - target.transform.position).magnitude;
+                float dist = (__instance.transform.position - target.transform.position).magnitude;
                 float maxDist = Plugin.Instance.cFollowPathfindMaxDist.Value;
                 // Returning true lets the original teleport run. With a 60 m cap, a bot 75 m away
                 // teleports and one 40 m away keeps walking.
