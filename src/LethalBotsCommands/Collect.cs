@@ -66,7 +66,7 @@ namespace LethalBotsCommands
             LethalBotManager mgr = LethalBotManager.Instance;
             // The bot manning the ship is noted here, because the state change below can move that
             // role away from it.
-            PlayerControllerB manner = (mgr == null) ? null : mgr.MissionControlPlayer;
+            PlayerControllerB missionControlPlayer = (mgr == null) ? null : mgr.MissionControlPlayer;
 
             // Let the grab work for the duration of this order only.
             SetLatch(true);
@@ -77,7 +77,7 @@ namespace LethalBotsCommands
             {
                 if (b == null || b.State == null) { continue; }
                 PlayerControllerB npc = (b.NpcController != null) ? b.NpcController.Npc : null;
-                bool isManning = (manner != null && npc == manner);
+                bool isManning = (missionControlPlayer != null && npc == missionControlPlayer);
                 _resume.Add(new ResumeInfo { bot = b, prev = b.State, wasManning = isManning });
                 b.State = new CollectPurchasedItemsState(b.State);
                 // A chat failure must not stop the remaining bots from being switched.
