@@ -260,7 +260,7 @@ namespace Lanbevik.SharedUnstuck
 
                 bot.SyncTeleportLethalBot(
                     target,
-                    toShip ? true : bot.isOutside, // ship teleport lands outside; nodes keep level
+                    toShip || bot.isOutside, // ship teleport lands outside; nodes keep level
                     null,
                     false,
                     0f,
@@ -298,14 +298,14 @@ namespace Lanbevik.SharedUnstuck
         {
             // Clearance grows linearly with the rung. With the default 7 m: rung 0 needs 7 m, rung
             // 1 needs 14 m, rung 2 needs 21 m.
-            float cap = Mathf.Max(0f, MinClearance.Value) * (rung + 1);
-            bool walk = StepTowardShip.Value;
+            float clearance = Mathf.Max(0f, MinClearance.Value) * (rung + 1);
+            bool shipwardFirst = StepTowardShip.Value;
 
             // Clear of the wedge: shipward first, then any direction.
-            if (walk && TryNearestGoodNode(bot, from, ship, failed, true, cap, out result)) { return true; }
-            if (TryNearestGoodNode(bot, from, ship, failed, false, cap, out result)) { return true; }
+            if (shipwardFirst && TryNearestGoodNode(bot, from, ship, failed, true, clearance, out result)) { return true; }
+            if (TryNearestGoodNode(bot, from, ship, failed, false, clearance, out result)) { return true; }
             // Did not find. Second chance to just get literally anywhere, any direction.
-            if (walk && TryNearestGoodNode(bot, from, ship, failed, true, 0f, out result)) { return true; }
+            if (shipwardFirst && TryNearestGoodNode(bot, from, ship, failed, true, 0f, out result)) { return true; }
             if (TryNearestGoodNode(bot, from, ship, failed, false, 0f, out result)) { return true; }
 
             result = from;
