@@ -11,7 +11,7 @@ namespace LethalBotsCommands
     // Stateless command effects, calling stock LethalBots mechanics.
     internal static class Effects
     {
-        // "ship scrap / quota / profit" - report the scrap value on the ship and quota progress in chat.
+        // "report" - report the scrap value on the ship and quota progress in chat.
         internal static void Report(LethalBotAI bot, PlayerControllerB player)
         {
             // The scrap modifier is applied, so this is the value the ship would report rather
@@ -52,7 +52,7 @@ namespace LethalBotsCommands
             bot.State = new TransferLootState(bot.State);
         }
 
-        // "load up" - grab the loadout items.
+        // "loadout" / "gear" - grab the loadout items.
         internal static void Loadout(LethalBotAI bot, PlayerControllerB player)
         {
             bot.State = new GrabLoadoutState(bot.State);
